@@ -378,13 +378,8 @@ namespace PelvoLia
                 deserializer.UnknownNode += (sender1, e1) => { return; };
                 deserializer.UnreferencedObject += (sender1, e1) => { return; };
                 savedSettings = (SavedSettings)deserializer.Deserialize(settingsReader);
-                // A file with version below 1 or a negative interval gets the polling question
-                // again, but the values loaded from the file are assigned right after it.
-                if (savedSettings.Version < 1 || savedSettings.PollInterval < 0)
-                {
-                    this.PromptForPollingEnabled();
-                }
-
+                // The file is closed before the polling question below saves over it.
+                settingsReader.Close();
                 PollInterval = savedSettings.PollInterval;
                 WebTimeout = savedSettings.WebTimeout;
 
@@ -394,6 +389,13 @@ namespace PelvoLia
                     item.Text = instance.TankName;
                     item.Tag = instance;
                     listViewControllers.Items.Add(item);
+                }
+
+                // A file with version below 1 or a negative interval gets the polling question
+                // again, once its values and tanks are loaded, so the answer and the tanks are saved.
+                if (savedSettings.Version < 1 || savedSettings.PollInterval < 0)
+                {
+                    this.PromptForPollingEnabled();
                 }
             }
             catch (System.IO.IOException)
@@ -441,11 +443,11 @@ namespace PelvoLia
             }
             else
             {
+                PollInterval = 0;
                 MessageBox.Show("Tanks status polling will be turned off, you can enable this feature in the future using the 'Options' menu");
             }
 
-            // The choice is saved right away; when the user says no, PollInterval keeps its
-            // current value.
+            // The choice is saved right away.
             this.SaveSettings();
         }
         #endregion
