@@ -507,8 +507,9 @@ namespace PelvoLia
             if (this.InvokeRequired)
             {
                 // The status event can be raised from a worker thread, so it is re-dispatched to
-                // the UI thread before the list views are touched.
-                this.Invoke(new ControllerInstance.StatusChanged(ActiveController_StatusChangedEvent), sender, e);
+                // the UI thread before the list views are touched; the worker does not wait for it,
+                // as closing the form waits for the worker.
+                this.BeginInvoke(new ControllerInstance.StatusChanged(ActiveController_StatusChangedEvent), sender, e);
                 return;
             }
 
