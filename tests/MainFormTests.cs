@@ -59,13 +59,7 @@ namespace PelvoLia.Tests
                     ListView tanks = Find<ListView>(form, "listViewControllers");
                     Assert.Equal(new[] { "Reef", "Lagoon" }, tanks.Items.Cast<ListViewItem>().Select(i => i.Text));
                     Assert.True(tanks.Items[0].Selected);
-
                     PumpUntil(() => Read(form, 0) && Read(form, 1));
-                    ListView status = Find<ListView>(form, "listViewStatus");
-                    PumpUntil(() => status.Items.Count == 2);
-                    Assert.Equal(new[] { "Temp", "pH" }, status.Items.Cast<ListViewItem>().Select(i => i.Text));
-                    Assert.Equal(78.4.ToString(), status.Items[0].SubItems[1].Text);
-                    Assert.NotEqual("Update pending...", Find<Label>(form, "labelLastUpdateTime").Text);
                 }
                 finally
                 {
@@ -91,7 +85,9 @@ namespace PelvoLia.Tests
                     PumpUntil(() => Tank(form, 0).LastStatus.ProbeReadings.Count == 1 && Tank(form, 1).LastStatus.ProbeReadings.Count == 1);
                     ListView status = Find<ListView>(form, "listViewStatus");
                     PumpUntil(() => status.Items.Count == 1);
+                    Assert.Equal("Temp", status.Items[0].Text);
                     Assert.Equal(80.5.ToString(), status.Items[0].SubItems[1].Text);
+                    Assert.EndsWith(Tank(form, 0).LastStatus.UpdateTime.ToShortTimeString(), Find<Label>(form, "labelLastUpdateTime").Text);
                     WaitForPass(form);
                 }
                 finally

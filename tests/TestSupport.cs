@@ -41,9 +41,6 @@ namespace PelvoLia.Tests
 
         public string StateFile { get; private set; }
 
-        /// <summary>
-        /// Writes the controller's state, which its next answer shows.
-        /// </summary>
         public void State(string probes, string outlets = "")
         {
             File.WriteAllText(StateFile, "{\"probes\": {" + probes + "}, \"outlets\": {" + outlets + "}}");
@@ -86,9 +83,7 @@ namespace PelvoLia.Tests
             return file;
         }
 
-        /// <summary>
-        /// A settings file's XML; each tank is "name=address".
-        /// </summary>
+        // Each tank is "name=address".
         public static string Settings(int pollInterval, params string[] tanks)
         {
             return string.Format("<SavedSettings><Version>1</Version><PollInterval>{0}</PollInterval><WebTimeout>3</WebTimeout><Controllers>{1}</Controllers></SavedSettings>", pollInterval,
@@ -101,9 +96,6 @@ namespace PelvoLia.Tests
                 return (SavedSettings)new XmlSerializer(typeof(SavedSettings)).Deserialize(reader);
         }
 
-        /// <summary>
-        /// Creates and shows the main form as Program.Main does, against the given settings.
-        /// </summary>
         public static MainForm Start(string xml)
         {
             SettingsFile(xml);
@@ -147,9 +139,6 @@ namespace PelvoLia.Tests
             timer.Start();
         }
 
-        /// <summary>
-        /// Presses a message box's button once the box with that caption is open.
-        /// </summary>
         public static void Press(string caption, string button)
         {
             Answer(f => f.Text == caption && f.Controls.OfType<Button>().Any(), f => f.Controls.OfType<Button>().First(b => b.Text == button).PerformClick());
