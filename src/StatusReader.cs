@@ -31,7 +31,6 @@ namespace PelvoLia
         public StatusReader(ControllerInstance controller)
         {
             this.controller = controller;
-            this.UpdateTime = DateTime.MinValue;
             this.ProbeReadings = new List<ValueHistoryInstance>();
             this.Outlets = new List<OutletInstance>();
         }
