@@ -598,10 +598,13 @@ namespace PelvoLia
             // Save our new list out to disk
             SaveSettings();
 
+            // A pass that is already running reads the new item when it reaches the end of the list.
+            if (this.PollingItem != null)
+                return;
+
             // Set the newly added item to be polled next
             this.PollingItem = item;
-            // This poll starts a thread of its own alongside any pass already running, and it
-            // reuses the PollingItem field that the running pass also depends on.
+            this.PollingItemIndex = item.Index;
             this.ActivePollingThread = new Thread(new ThreadStart(this.StatusDoWork));
             this.ActivePollingThread.Start();
         }
@@ -691,7 +694,10 @@ namespace PelvoLia
                 Cursor.Current = Cursors.WaitCursor;
 
                 // Removing an item does not change ActiveController or PollingItem, and either may
-                // still point at the deleted controller.
+                // still point at the deleted controller; a running pass steps back so that it keeps
+                // its place in the list.
+                if (this.PollingItem != null && listViewControllers.SelectedIndices[0] <= this.PollingItemIndex)
+                    this.PollingItemIndex--;
                 listViewControllers.Items.RemoveAt(listViewControllers.SelectedIndices[0]);
                 this.SaveSettings();
             }
@@ -707,6 +713,11 @@ namespace PelvoLia
         /// Our active controller, this is the one we have the GUI pointed at.
         /// </summary>
         private ControllerInstance ActiveController { get; set; }
+
+        /// <summary>
+        /// The controller that Connect reads, kept apart from the selection, which may change during the read.
+        /// </summary>
+        private ControllerInstance ConnectController { get; set; }
 
         /// <summary>
         /// This is the thing status reader.
@@ -725,10 +736,10 @@ namespace PelvoLia
 
             Cursor.Current = Cursors.WaitCursor;
 
-            if (ActiveController != null)
-                ActiveController = null;
+            if (ConnectController != null)
+                ConnectController = null;
 
-            ActiveController = listViewControllers.Items[listViewControllers.SelectedIndices[0]].Tag as ControllerInstance;
+            ConnectController = listViewControllers.Items[listViewControllers.SelectedIndices[0]].Tag as ControllerInstance;
 
             if (this.statusReader != null)
             {
@@ -747,7 +758,7 @@ namespace PelvoLia
             {
                 // A bad address is caught here so that ReadCompleted still runs and can show the
                 // failure reason from LastStatus.
-                ActiveController.LastStatus.ReadHtmlStatus();
+                ConnectController.LastStatus.ReadHtmlStatus();
             }
             catch (System.UriFormatException)
             {
@@ -767,13 +778,13 @@ namespace PelvoLia
             Cursor.Current = Cursors.Default;
 
             // The outcome of a failed connection comes from LastStatus, not from an exception.
-            if (!this.ActiveController.LastStatus.Connected)
+            if (!this.ConnectController.LastStatus.Connected)
             {
-                MessageBox.Show(string.Format("Connection attempt failed with the following reason: {0}", this.ActiveController.LastStatus.Result), "Connection Failed");
+                MessageBox.Show(string.Format("Connection attempt failed with the following reason: {0}", this.ConnectController.LastStatus.Result), "Connection Failed");
                 return;
             }
 
-            StatusReport report = new StatusReport(this.ActiveController);
+            StatusReport report = new StatusReport(this.ConnectController);
             report.Show();
         }
         #endregion
@@ -839,9 +850,14 @@ namespace PelvoLia
                 // the top of the list.
                 this.PollingItemIndex = 0;
 
-                // Nothing to poll in an empty list
+                // Nothing to poll in an empty list; with an interval of zero the timer stops, as at
+                // the end of a pass, since a tick cannot take an interval of zero
                 if (listViewControllers.Items.Count == 0)
+                {
+                    if (PollInterval == 0)
+                        this.timerStatusPoll.Enabled = false;
                     return;
+                }
             }
             else
             {
@@ -928,8 +944,10 @@ namespace PelvoLia
             PollInterval = optionsForm.PollInterval;
             WebTimeout = optionsForm.WebTimeout;
             SaveSettings();
-            // Applying new options starts or continues polling right away with the new interval.
-            this.PollNextController();
+            // Applying new options starts polling right away with the new interval, unless a pass is
+            // already running.
+            if (this.PollingItem == null)
+                this.PollNextController();
         }
         #endregion
 

@@ -8,7 +8,7 @@ namespace PelvoLia
         /// <summary>
         /// The main entry point for the application.
         /// </summary>
-        [MTAThread]
+        [STAThread]
         static void Main()
         {
             // The main form loads its settings in its constructor, so the first-run prompts appear

@@ -33,25 +33,27 @@ namespace PelvoLia
             postData = postData.Replace("$", "%24");
             postData = postData.Replace("#", "%23");
             postData = postData.Replace("/", "%2F");
-            // Newlines become a CR LF pair as form encoding expects; a CR that is already present
-            // stays unencoded.
+            // Newlines become a CR LF pair as form encoding expects; a CR LF pair, as a text box
+            // gives, is first reduced to its LF so that no raw CR stays in the body.
+            postData = postData.Replace("\r\n", "\n");
             postData = postData.Replace("\n", "%0d%0a");
             // Spaces are turned into plus signs last, after literal plus signs have already been
             // encoded as %2B.
             postData = postData.Replace(" ", "+");
 
-            System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+            System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
             byte[] data = encoding.GetBytes(postData);
 
             request.ContentType = "application/x-www-form-urlencoded";
-            // ContentLength must be set before GetRequestStream, and it counts ASCII bytes, which
-            // here is one byte per character.
+            // ContentLength must be set before GetRequestStream, and it counts the UTF-8 bytes, which
+            // can be more than one per character.
             request.ContentLength = data.Length;
 
-            Stream requestStream = request.GetRequestStream();
-            requestStream.Write(data, 0, data.Length);
-            Console.WriteLine("The value of 'ContentLength' property after sending the data is {0}", request.ContentLength);
-            requestStream.Close();
+            using (Stream requestStream = request.GetRequestStream())
+            {
+                requestStream.Write(data, 0, data.Length);
+                Console.WriteLine("The value of 'ContentLength' property after sending the data is {0}", request.ContentLength);
+            }
         }
         #endregion
     }

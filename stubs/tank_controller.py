@@ -52,25 +52,25 @@ class Handler(BaseHTTPRequestHandler):
         if self.path != '/status.xml':
             return self.answer(404)
         if self.authorized():
-            with lock, open(self.server.state_file) as f:
+            with lock, open(self.server.state_file, encoding='utf-8') as f:
                 self.answer(200, status_xml(json.load(f)))
 
     def do_POST(self):
-        body = self.rfile.read(int(self.headers.get('Content-Length', 0))).decode('ascii')
+        body = self.rfile.read(int(self.headers.get('Content-Length', 0))).decode('utf-8')
         if self.path != '/status.xml':
             return self.answer(404)
         if not self.authorized():
             return
         with lock:
-            with open(self.server.state_file) as f:
+            with open(self.server.state_file, encoding='utf-8') as f:
                 state = json.load(f)
             for key, value in parse_qsl(body, keep_blank_values=True):
                 name = key[:-len('_state')]
                 if not key.endswith('_state') or name not in state['outlets'] or value not in STATES:
                     return self.answer(400)
                 state['outlets'][name] = value
-            with open(self.server.state_file, 'w') as f:
-                json.dump(state, f, indent=2)
+            with open(self.server.state_file, 'w', encoding='utf-8') as f:
+                json.dump(state, f, indent=2, ensure_ascii=False)
         self.answer(200, status_xml(state))
 
 

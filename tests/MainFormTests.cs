@@ -116,6 +116,17 @@ namespace PelvoLia.Tests
                         if (interval > 0)
                         {
                             PumpUntil(() => reads >= 3);
+                            // Polling turned off once the list is empty leaves no tick behind to fail.
+                            Press("Delete Confirmation", "Yes");
+                            Menu(form, "Delete").PerformClick();
+                            Answer(f => f is ProgramOptions, f =>
+                            {
+                                Find<NumericUpDown>(f, "numericUpDownPollInterval").Value = 0;
+                                Menu(f, "OK").PerformClick();
+                            });
+                            Menu(form, "Options").PerformClick();
+                            DateTime until = DateTime.Now.AddMilliseconds(300);
+                            PumpUntil(() => DateTime.Now > until);
                         }
                         else
                         {
@@ -137,38 +148,53 @@ namespace PelvoLia.Tests
         [Fact]
         public void NewTankIsAddedAtTheEndSavedAndReadCancelAddsNothing()
         {
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start(); // accepts connections and never answers, so a pass waits on it
             using (Controller controller = new Controller())
             {
-                string file = SettingsFile(Settings(0, "Reef=" + controller.Address));
+                string file = SettingsFile(Settings(0, "Slow=localhost:" + ((IPEndPoint)silent.LocalEndpoint).Port));
                 MainForm form = new MainForm();
                 form.Show();
                 try
                 {
-                    WaitForPass(form);
-                    Answer(f => f is EditController, f =>
+                    int slowReads = 0;
+                    Tank(form, 0).StatusChangedEvent += (sender, e) => slowReads++;
+                    foreach (string name in new[] { "Reef", "Lagoon" })
                     {
-                        Find<TextBox>(f, "textBoxTankName").Text = "Lagoon";
-                        Find<TextBox>(f, "textBoxAddress").Text = controller.Address;
-                        Menu(f, "OK").PerformClick();
-                    });
-                    Menu(form, "New").PerformClick();
+                        Answer(f => f is EditController, f =>
+                        {
+                            Find<TextBox>(f, "textBoxTankName").Text = name;
+                            Find<TextBox>(f, "textBoxAddress").Text = controller.Address;
+                            Menu(f, "OK").PerformClick();
+                        });
+                        Menu(form, "New").PerformClick();
+                        // Reef comes while the first pass waits on Slow; that pass reads it after Slow.
+                        // Lagoon comes when no pass runs and is read at once.
+                        if (name == "Reef")
+                        {
+                            WaitForPass(form);
+                            Assert.Equal(1, slowReads);
+                        }
+                    }
 
                     ListView tanks = Find<ListView>(form, "listViewControllers");
-                    Assert.Equal(new[] { "Reef", "Lagoon" }, tanks.Items.Cast<ListViewItem>().Select(i => i.Text));
-                    Assert.True(tanks.Items[1].Selected);
-                    Assert.Equal(new[] { "Reef", "Lagoon" }, Saved(file).Controllers.Select(c => c.TankName));
-                    Assert.Equal(controller.Address, Saved(file).Controllers[1].Address);
-                    PumpUntil(() => Read(form, 1));
+                    Assert.Equal(new[] { "Slow", "Reef", "Lagoon" }, tanks.Items.Cast<ListViewItem>().Select(i => i.Text));
+                    Assert.True(tanks.Items[2].Selected);
+                    Assert.Equal(new[] { "Slow", "Reef", "Lagoon" }, Saved(file).Controllers.Select(c => c.TankName));
+                    Assert.Equal(controller.Address, Saved(file).Controllers[2].Address);
+                    Assert.True(Read(form, 1));
+                    PumpUntil(() => Read(form, 2));
 
                     Answer(f => f is EditController, f => Menu(f, "Cancel").PerformClick());
                     Menu(form, "New").PerformClick();
-                    Assert.Equal(2, tanks.Items.Count);
-                    Assert.Equal(2, Saved(file).Controllers.Count);
+                    Assert.Equal(3, tanks.Items.Count);
+                    Assert.Equal(3, Saved(file).Controllers.Count);
                     WaitForPass(form);
                 }
                 finally
                 {
                     form.Close();
+                    silent.Stop();
                 }
             }
         }
@@ -243,11 +269,11 @@ namespace PelvoLia.Tests
                 try
                 {
                     Menu(form, "Connect").PerformClick();
+                    ListView tanks = Find<ListView>(form, "listViewControllers");
+                    tanks.Items[0].Selected = false; // cleared while the read runs, the report still comes
                     PumpUntil(() => Application.OpenForms.OfType<StatusReport>().Any(r => r.Text == "Reef"));
                     Application.OpenForms.OfType<StatusReport>().Single().Close();
 
-                    ListView tanks = Find<ListView>(form, "listViewControllers");
-                    tanks.Items[0].Selected = false;
                     tanks.Items[1].Selected = true;
                     bool failed = false;
                     Answer(f => f.Text == "Connection Failed", f => { failed = true; f.Close(); });
@@ -266,29 +292,42 @@ namespace PelvoLia.Tests
         [Fact]
         public void OptionsShowsAndSavesBothValuesAndStartsAPass()
         {
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start(); // accepts connections and never answers, so a pass waits on it
             using (Controller controller = new Controller())
             {
-                string file = SettingsFile(Settings(0, "Reef=" + controller.Address));
+                string file = SettingsFile(Settings(0, "Slow=localhost:" + ((IPEndPoint)silent.LocalEndpoint).Port, "Reef=" + controller.Address));
                 MainForm form = new MainForm();
                 form.Show();
                 try
                 {
-                    WaitForPass(form);
+                    int slowReads = 0;
+                    Tank(form, 0).StatusChangedEvent += (sender, e) => slowReads++;
                     decimal shown = -1;
-                    Answer(f => f is ProgramOptions, f =>
+                    Action ok = () => Answer(f => f is ProgramOptions, f =>
                     {
                         shown = Find<NumericUpDown>(f, "numericUpDownWebTimeout").Value;
                         Find<NumericUpDown>(f, "numericUpDownPollInterval").Value = 7;
-                        Find<NumericUpDown>(f, "numericUpDownWebTimeout").Value = 9;
+                        Find<NumericUpDown>(f, "numericUpDownWebTimeout").Value = 1;
                         Menu(f, "OK").PerformClick();
                     });
+
+                    // OK while the first pass waits on Slow: that pass goes on, and none starts beside it.
+                    ok();
                     Menu(form, "Options").PerformClick();
                     Assert.Equal(3, shown);
                     Assert.Equal(7, Saved(file).PollInterval);
-                    Assert.Equal(9, Saved(file).WebTimeout);
+                    Assert.Equal(1, Saved(file).WebTimeout);
+                    WaitForPass(form);
+                    Assert.Equal(1, slowReads);
+
+                    // OK when no pass runs starts one.
+                    ok();
+                    Menu(form, "Options").PerformClick();
                     Popup(form, "Menu");
                     Assert.False(Menu(form, "Refresh").Enabled);
                     WaitForPass(form);
+                    Assert.Equal(2, slowReads);
 
                     Answer(f => f is ProgramOptions, f =>
                     {
@@ -302,6 +341,7 @@ namespace PelvoLia.Tests
                 finally
                 {
                     form.Close();
+                    silent.Stop();
                 }
             }
         }

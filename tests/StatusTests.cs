@@ -65,7 +65,7 @@ namespace PelvoLia.Tests
         [Fact]
         public void StatusReportSetsTheSelectedOutletOnTheController()
         {
-            using (Controller controller = new Controller(outlets: "\"Heater\": \"AUTO\", \"UV+Skimmer Pump\": \"AUTO\"", user: "reef", password: "s3cret"))
+            using (Controller controller = new Controller(outlets: "\"Heater\": \"AUTO\", \"UV+Skimmer Pumpe Süd\": \"AUTO\"", user: "reef", password: "s3cret"))
             {
                 ControllerInstance tank = new ControllerInstance { TankName = "Reef", Address = controller.Address, UserName = "reef", Password = "s3cret" };
                 tank.LastStatus.ReadHtmlStatus();
@@ -80,8 +80,8 @@ namespace PelvoLia.Tests
                     outlets.Items[1].Selected = true;
                     Popup(report, "Outlet");
                     Menu(report, "Off").PerformClick();
-                    Assert.Contains("\"UV+Skimmer Pump\": \"OFF\"", File.ReadAllText(controller.StateFile));
-                    Assert.Equal("OFF", tank.LastStatus.Outlets.Single(o => o.OutletName == "UV+Skimmer Pump").State);
+                    Assert.Contains("\"UV+Skimmer Pumpe Süd\": \"OFF\"", File.ReadAllText(controller.StateFile));
+                    Assert.Equal("OFF", tank.LastStatus.Outlets.Single(o => o.OutletName == "UV+Skimmer Pumpe Süd").State);
                     Assert.Equal("OFF", outlets.Items[1].SubItems[1].Text);
 
                     tank.Password = "wrong";
@@ -91,7 +91,7 @@ namespace PelvoLia.Tests
                     Menu(report, "On").PerformClick();
                     Assert.True(failed);
                     Assert.False(tank.LastStatus.Connected);
-                    Assert.Contains("\"UV+Skimmer Pump\": \"OFF\"", File.ReadAllText(controller.StateFile));
+                    Assert.Contains("\"UV+Skimmer Pumpe Süd\": \"OFF\"", File.ReadAllText(controller.StateFile));
                 }
                 finally
                 {
