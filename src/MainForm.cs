@@ -263,12 +263,12 @@ namespace PelvoLia
         private void MainForm_Closing(object sender, CancelEventArgs e)
         {
             // Call join on our status reader to make sure all exits gracefully before our program closes, this can take a second so don't worry about the wait
-            if (this.statusReader != null)
+            if (this.StatusReaderThread != null)
             {
                 // Join blocks until the thread ends, so the form cannot close while a worker still
                 // has a callback queued for it.
-                this.statusReader.Join();
-                this.statusReader = null;
+                this.StatusReaderThread.Join();
+                this.StatusReaderThread = null;
             }
 
             // Call join on our polling thread to make sure all exits gracefully before our program closes, this can take a second so don't worry about the wait
@@ -720,9 +720,9 @@ namespace PelvoLia
         private ControllerInstance ConnectController { get; set; }
 
         /// <summary>
-        /// This is the thing status reader.
+        /// The thread that reads a tank's status for Connect.
         /// </summary>
-        private Thread statusReader { get; set; }
+        private Thread StatusReaderThread { get; set; }
 
         /// <summary>
         /// Called when the connect button has been pushed
@@ -741,15 +741,15 @@ namespace PelvoLia
 
             ConnectController = listViewControllers.Items[listViewControllers.SelectedIndices[0]].Tag as ControllerInstance;
 
-            if (this.statusReader != null)
+            if (this.StatusReaderThread != null)
             {
                 // Any earlier manual read is stopped first, so only the most recent Connect
                 // request leads to a report.
-                this.statusReader.Abort();
+                this.StatusReaderThread.Abort();
             }
 
-            this.statusReader = new Thread(new ThreadStart(this.DoWork));
-            this.statusReader.Start();
+            this.StatusReaderThread = new Thread(new ThreadStart(this.DoWork));
+            this.StatusReaderThread.Start();
         }
 
         private void DoWork()
@@ -773,7 +773,7 @@ namespace PelvoLia
 
         private void ReadCompleted()
         {
-            this.statusReader = null;
+            this.StatusReaderThread = null;
 
             Cursor.Current = Cursors.Default;
 
