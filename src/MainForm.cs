@@ -17,7 +17,7 @@ namespace PelvoLia
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.MainMenu mainMenu1;
         private System.Windows.Forms.MenuItem menuItemNew;
-        private System.Windows.Forms.MenuItem menuItem2;
+        private System.Windows.Forms.MenuItem menuItemMenu;
         private System.Windows.Forms.MenuItem menuItemEdit;
         private System.Windows.Forms.MenuItem menuItem5;
         private System.Windows.Forms.MenuItem menuItemDelete;
@@ -25,7 +25,7 @@ namespace PelvoLia
         private System.Windows.Forms.MenuItem menuItemStatus;
         private System.Windows.Forms.Timer timerStatusPoll;
         private System.Windows.Forms.MenuItem menuItem3;
-        private System.Windows.Forms.MenuItem menuItem4;
+        private System.Windows.Forms.MenuItem menuItemOptions;
         private System.Windows.Forms.MenuItem menuItemRefresh;
         private System.Windows.Forms.Panel panel1;
         private System.Windows.Forms.Label labelLastUpdateTime;
@@ -59,7 +59,7 @@ namespace PelvoLia
 		{
             this.mainMenu1 = new System.Windows.Forms.MainMenu();
             this.menuItemNew = new System.Windows.Forms.MenuItem();
-            this.menuItem2 = new System.Windows.Forms.MenuItem();
+            this.menuItemMenu = new System.Windows.Forms.MenuItem();
             this.menuItemEdit = new System.Windows.Forms.MenuItem();
             this.menuItemRefresh = new System.Windows.Forms.MenuItem();
             this.menuItem5 = new System.Windows.Forms.MenuItem();
@@ -67,7 +67,7 @@ namespace PelvoLia
             this.menuItem1 = new System.Windows.Forms.MenuItem();
             this.menuItemStatus = new System.Windows.Forms.MenuItem();
             this.menuItem3 = new System.Windows.Forms.MenuItem();
-            this.menuItem4 = new System.Windows.Forms.MenuItem();
+            this.menuItemOptions = new System.Windows.Forms.MenuItem();
             this.timerStatusPoll = new System.Windows.Forms.Timer();
             this.panel1 = new System.Windows.Forms.Panel();
             this.labelLastUpdateTime = new System.Windows.Forms.Label();
@@ -83,25 +83,25 @@ namespace PelvoLia
             // mainMenu1
             // 
             this.mainMenu1.MenuItems.Add(this.menuItemNew);
-            this.mainMenu1.MenuItems.Add(this.menuItem2);
+            this.mainMenu1.MenuItems.Add(this.menuItemMenu);
             // 
             // menuItemNew
             // 
             this.menuItemNew.Text = "New";
             this.menuItemNew.Click += new System.EventHandler(this.menuItemNew_Click);
             // 
-            // menuItem2
+            // menuItemMenu
             // 
-            this.menuItem2.MenuItems.Add(this.menuItemEdit);
-            this.menuItem2.MenuItems.Add(this.menuItemRefresh);
-            this.menuItem2.MenuItems.Add(this.menuItem5);
-            this.menuItem2.MenuItems.Add(this.menuItemDelete);
-            this.menuItem2.MenuItems.Add(this.menuItem1);
-            this.menuItem2.MenuItems.Add(this.menuItemStatus);
-            this.menuItem2.MenuItems.Add(this.menuItem3);
-            this.menuItem2.MenuItems.Add(this.menuItem4);
-            this.menuItem2.Text = "Menu";
-            this.menuItem2.Popup += new System.EventHandler(this.menuItem2_Popup);
+            this.menuItemMenu.MenuItems.Add(this.menuItemEdit);
+            this.menuItemMenu.MenuItems.Add(this.menuItemRefresh);
+            this.menuItemMenu.MenuItems.Add(this.menuItem5);
+            this.menuItemMenu.MenuItems.Add(this.menuItemDelete);
+            this.menuItemMenu.MenuItems.Add(this.menuItem1);
+            this.menuItemMenu.MenuItems.Add(this.menuItemStatus);
+            this.menuItemMenu.MenuItems.Add(this.menuItem3);
+            this.menuItemMenu.MenuItems.Add(this.menuItemOptions);
+            this.menuItemMenu.Text = "Menu";
+            this.menuItemMenu.Popup += new System.EventHandler(this.menuItemMenu_Popup);
             // 
             // menuItemEdit
             // 
@@ -135,10 +135,10 @@ namespace PelvoLia
             // 
             this.menuItem3.Text = "-";
             // 
-            // menuItem4
+            // menuItemOptions
             // 
-            this.menuItem4.Text = "Options";
-            this.menuItem4.Click += new System.EventHandler(this.menuItemOptions_Click);
+            this.menuItemOptions.Text = "Options";
+            this.menuItemOptions.Click += new System.EventHandler(this.menuItemOptions_Click);
             // 
             // timerStatusPoll
             // 
@@ -614,7 +614,7 @@ namespace PelvoLia
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void menuItem2_Popup(object sender, EventArgs e)
+        private void menuItemMenu_Popup(object sender, EventArgs e)
         {
             if (listViewControllers.SelectedIndices.Count > 0)
             {
