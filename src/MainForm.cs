@@ -373,10 +373,10 @@ namespace PelvoLia
                 settingsReader = new StreamReader(Path.Combine(folderPath, "SavedSettings.xml"));
                 XmlSerializer deserializer = new XmlSerializer(typeof(SavedSettings));
                 // Unknown XML content is ignored, so a file holding extra fields still loads.
-                deserializer.UnknownAttribute += (sender1, e1) => { return; };
-                deserializer.UnknownElement += (sender1, e1) => { return; };
-                deserializer.UnknownNode += (sender1, e1) => { return; };
-                deserializer.UnreferencedObject += (sender1, e1) => { return; };
+                deserializer.UnknownAttribute += (sender, e) => { return; };
+                deserializer.UnknownElement += (sender, e) => { return; };
+                deserializer.UnknownNode += (sender, e) => { return; };
+                deserializer.UnreferencedObject += (sender, e) => { return; };
                 savedSettings = (SavedSettings)deserializer.Deserialize(settingsReader);
                 // The file is closed before the polling question below saves over it.
                 settingsReader.Close();
